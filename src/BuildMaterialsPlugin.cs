@@ -8,6 +8,8 @@ using UnityEngine.EventSystems;
 
 namespace BuildMaterials;
 
+// Older copies (1.0.6) of the classes in wirt.cs, kept out of the build: nothing defines this symbol.
+#if BUILDMATERIALS_1_0_6
 // Right-click a piece in the build menu to pull its materials out of nearby storage:
 // Dvergr Automation chests and/or AzuCraftyBoxes containers.
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
@@ -367,6 +369,7 @@ internal static class RightClick
 
     private static readonly List<RaycastResult> raycastResults = new List<RaycastResult>();
 }
+#endif
 
 // Pulls a piece's materials out of storage, waiting while Dvergr Automation answers
 // Pending, and says what happened in the top left corner.
