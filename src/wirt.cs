@@ -84,11 +84,12 @@ namespace BuildMaterials
 			bool seneaL = SeneaLStorage.Init();
 			bool jatify = JatifyStorage.Init();
 			bool valheiman = ValheimanStorage.Init();
-			// With no usable bridge, Awake returns before patching, so no right-click is ever
-			// intercepted and the game's own right-click handling stays unchanged.
+			// With no usable bridge, Awake stops the polling Update and returns before patching, so
+			// no right-click is ever intercepted and the game's own right-click handling stays unchanged.
 			if (!dverger && !craftyBoxes && !seneaL && !jatify && !valheiman)
 			{
 				Logger.LogError("None of Dvergr Automation (tested 0.12.4), AzuCraftyBoxes (tested 1.8.28), SeneaL UI (tested 1.2.8), Jatify UI (tested 0.3.0) or Path of Valheiman (tested 5.3.6) was found, or their internals changed; right-click pulling is turned off.");
+				enabled = false;
 				return;
 			}
 
@@ -951,6 +952,74 @@ namespace BuildMaterials
 				BuildMaterialsPlugin.Log.LogWarning("Jatify UI: taking " + name + " from its chests failed: " + ex.Message);
 			}
 			return taken;
+		}
+	}
+
+	/// <summary>
+	/// Path of Valheiman's chests: its Take applies its own chest radius and access rules, and
+	/// its ability check says whether the character has From Nearby Chests for a piece.
+	/// </summary>
+	internal static class ValheimanStorage
+	{
+		internal const string TestedVersion = "5.3.6";
+
+		private static MethodInfo abilityUnlocked;
+		private static MethodInfo takeFromChests;
+
+		internal static bool Available { get; private set; }
+
+		/// <summary>
+		/// Needs Unlocked(Player, Piece) that returns bool and Take(Player, string, int) that
+		/// returns int; Available records whether both were found.
+		/// </summary>
+		internal static bool Init()
+		{
+			if (!Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman"))
+			{
+				return false;
+			}
+			Type chests = AccessTools.TypeByName("PathOfValheiman.NearbyChests");
+			abilityUnlocked = chests != null ? AccessTools.Method(chests, "Unlocked", new[] { typeof(Player), typeof(Piece) }) : null;
+			takeFromChests = chests != null ? AccessTools.Method(chests, "Take", new[] { typeof(Player), typeof(string), typeof(int) }) : null;
+			Available = abilityUnlocked != null && abilityUnlocked.ReturnType == typeof(bool) && takeFromChests != null && takeFromChests.ReturnType == typeof(int);
+			if (!Available)
+			{
+				BuildMaterialsPlugin.Log.LogWarning("Path of Valheiman is installed but its chest storage doesn't match 5.3.6; not pulling from its chests.");
+			}
+			return Available;
+		}
+
+		/// <summary>
+		/// True once the character has the From Nearby Chests ability for this piece. A reflection
+		/// failure counts as not allowed.
+		/// </summary>
+		internal static bool ChestsAllowed(Player player, Piece piece)
+		{
+			try
+			{
+				return (bool)abilityUnlocked.Invoke(null, new object[] { player, piece });
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Returns whatever int Take gives back. On an exception it logs and returns 0, so callers
+		/// see nothing taken.
+		/// </summary>
+		internal static int Take(Player player, string name, int amount)
+		{
+			try
+			{
+				return (int)takeFromChests.Invoke(null, new object[] { player, name, amount });
+			}
+			catch (Exception ex)
+			{
+				BuildMaterialsPlugin.Log.LogWarning("Path of Valheiman: taking " + name + " from its chests failed: " + ex.Message);
+				return 0;
+			}
 		}
 	}
 }
