@@ -459,9 +459,12 @@ internal static class Pull
         bool craftyBoxes = BuildMaterialsPlugin.UseCraftyBoxes.Value && CraftyBoxes.Available && CraftyBoxes.PullingAllowed();
         List<Container> pool = dvergr ? Dverger.Pool(player) : new List<Container>();
         List<object> crafty = craftyBoxes ? CraftyBoxes.Nearby(player) : new List<object>();
+        bool seneaL = BuildMaterialsPlugin.UseSeneaL.Value && SeneaLStorage.Available && SeneaLStorage.ChestsAllowed();
+        bool jatify = BuildMaterialsPlugin.UseJatify.Value && JatifyStorage.Available && JatifyStorage.ChestsAllowed();
+        bool valheiman = BuildMaterialsPlugin.UseValheiman.Value && ValheimanStorage.Available && ValheimanStorage.ChestsAllowed(player, piece);
 
         // No storage in range ends the pull immediately instead of waiting out Patience.
-        if (pool.Count == 0 && crafty.Count == 0)
+        if (pool.Count == 0 && crafty.Count == 0 && !seneaL && !jatify && !valheiman)
         {
             Notify(player, "No storage in range to pull from");
             return true;
@@ -509,6 +512,18 @@ internal static class Pull
             if (got < amount && crafty.Count > 0)
             {
                 got += CraftyBoxes.Take(crafty, need.Name, need.Drop.name, amount - got);
+            }
+            if (got < amount && seneaL)
+            {
+                got += SeneaLStorage.Take(player, need.Name, amount - got);
+            }
+            if (got < amount && jatify)
+            {
+                got += JatifyStorage.Take(player, need.Name, amount - got);
+            }
+            if (got < amount && valheiman)
+            {
+                got += ValheimanStorage.Take(player, need.Name, amount - got);
             }
             if (got < amount)
             {
