@@ -10,9 +10,9 @@ namespace SeneaLUI
     [BepInPlugin("seneaL.valheim.ui", "SeneaL UI", "1.2.8")]
     public class SeneaLUIPlugin : BaseUnityPlugin
     {
-        internal static ConfigEntry<bool> CraftFromChests;
-        internal static ConfigEntry<bool> BuildFromChests;
-        internal static ConfigEntry<float> ChestRange;
+        public static ConfigEntry<bool> CraftFromChests;
+        public static ConfigEntry<bool> BuildFromChests;
+        public static ConfigEntry<float> ChestRange;
 
         private void Awake()
         {
