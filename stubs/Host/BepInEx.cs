@@ -66,6 +66,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         // Loads the plug-ins of these assemblies as BepInEx loads its plug-in folder: all GUIDs
         // first, then each plug-in after those it depends on.
@@ -84,6 +85,7 @@ namespace BepInEx.Bootstrap
             foreach (Type type in plugins.OrderBy(type => type.GetCustomAttributes<BepInDependency>().Any(dependency => PluginInfos.ContainsKey(dependency.DependencyGUID))))
             {
                 PluginInfo info = PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID];
+                Log.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
                 var go = new GameObject(info.Metadata.Name);
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 info.Instance = (BaseUnityPlugin)go.AddComponent(type);
