@@ -6,8 +6,8 @@
  * a prefix on the other menu's RightPick handler. All three meet in RightClick, which records the
  * frame it acted in so the other paths skip that frame. RightClick finds the piece by asking the
  * menu bridges first, then by raycasting the UI, then from the vanilla grid, and hands it to Pull.
- * SeneaLStorage and JatifyStorage wrap reflected storage members, and any failure in them counts
- * as nothing taken.
+ * SeneaLStorage, JatifyStorage and ValheimanStorage wrap reflected storage members, and any
+ * failure in them counts as nothing taken.
  */
 using System;
 using System.Collections;
