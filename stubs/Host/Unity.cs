@@ -267,13 +267,12 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        WindowsPlayer,
         LinuxPlayer
     }
 
     public static class Application
     {
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
     }
 
     // The host moves the pointer and presses a button; the press is down for the next frame run.

@@ -40,8 +40,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        TopLeft = 1
     }
 
     // Every top-left message shown, oldest first.
@@ -260,9 +259,7 @@ public class Player : Humanoid
 
     public enum RequirementMode
     {
-        CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        CanBuild
     }
 
     private void OnDestroy()
