@@ -1,5 +1,5 @@
-// The host's part for the tests (shared by both test projects): a small scene built through the
-// stand-in, and right-clicks delivered as the game delivers them.
+// The host's part, shared by the example and the tests: a small scene built through the stand-in,
+// and right-clicks delivered as the game delivers them.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
