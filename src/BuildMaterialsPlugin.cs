@@ -161,7 +161,8 @@ internal static class RightClick
         // keeps Poll and the Hud patch from acting twice on the same click.
         handledFrame = Time.frameCount;
         // A piece the player cannot build right now is refused with a message and pulls nothing.
-        if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild))
+        // Only what the player knows counts here: the materials are what the pull fetches.
+        if (!player.HaveRequirements(piece, Player.RequirementMode.IsKnown))
         {
             Pull.Notify(player, $"You can't build {piece.m_name} right now");
             return true;

@@ -258,7 +258,8 @@ namespace BuildMaterials
 		/// The frame is marked handled before the requirement check, so even a refused piece blocks
 		/// the other entry points this frame. When the player can't build the piece, only a message
 		/// is shown, with no sound and no pull, yet true is still returned so the click is
-		/// consumed.
+		/// consumed. The check asks what the player knows, not what is carried: the materials are
+		/// what the pull fetches.
 		/// </summary>
 		private static bool TryPull(Hud hud, Player player, Piece piece)
 		{
@@ -267,7 +268,7 @@ namespace BuildMaterials
 				return false;
 			}
 			handledFrame = Time.frameCount;
-			if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild))
+			if (!player.HaveRequirements(piece, Player.RequirementMode.IsKnown))
 			{
 				Pull.Notify(player, "You can't build " + piece.m_name + " right now");
 				return true;

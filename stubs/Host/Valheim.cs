@@ -253,13 +253,14 @@ public class Player : Humanoid
 
     public long m_playerID = 1;
     public List<Piece> m_buildPieces = new List<Piece>();
-    // Pieces that the game would refuse here (station, ward, unknown recipe, ...).
+    // Pieces that the game would refuse in any mode (unknown station or material, ...).
     public HashSet<Piece> m_cantBuild = new HashSet<Piece>();
     private readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
 
     public enum RequirementMode
     {
-        CanBuild
+        CanBuild,
+        IsKnown
     }
 
     private void OnDestroy()
@@ -274,7 +275,10 @@ public class Player : Humanoid
 
     public long GetPlayerID() => m_playerID;
 
-    public bool HaveRequirements(Piece piece, RequirementMode mode) => !m_cantBuild.Contains(piece);
+    // CanBuild also wants every material carried; IsKnown does not look at the inventory.
+    public bool HaveRequirements(Piece piece, RequirementMode mode) =>
+        !m_cantBuild.Contains(piece) && (mode != RequirementMode.CanBuild
+            || Array.TrueForAll(piece.m_resources, r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount));
 
     // The build menu's grid cell (column, row) of the available pieces.
     public Piece GetPiece(Vector2Int p)
