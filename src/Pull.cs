@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 
 namespace BuildMaterials;
 
-// Older copies (1.0.6) of the classes in wirt.cs, kept out of the build: nothing defines this symbol.
+// Older copies (1.0.6) of the classes in BuildMaterialsPlugin.cs, kept out of the build: nothing defines this symbol.
 #if BUILDMATERIALS_1_0_6
 // Right-click a piece in the build menu to pull its materials out of nearby storage:
 // Dvergr Automation chests and/or AzuCraftyBoxes containers.
