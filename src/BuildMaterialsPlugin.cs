@@ -29,10 +29,10 @@ namespace BuildMaterials
 	/// required.
 	/// </summary>
 	[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-	[BepInDependency("MidngightsFX.DvergerAutomation", BepInDependency.DependencyFlags.SoftDependency)]
-	[BepInDependency("Azumatt.AzuCraftyBoxes", BepInDependency.DependencyFlags.SoftDependency)]
-	[BepInDependency("jatify.ui", BepInDependency.DependencyFlags.SoftDependency)]
-	[BepInDependency("seneaL.valheim.ui", BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(Dverger.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(CraftyBoxes.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(JatifyCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(SeneaLCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 	[BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
 	public class BuildMaterialsPlugin : BaseUnityPlugin
 	{
@@ -88,7 +88,7 @@ namespace BuildMaterials
 			// no right-click is ever intercepted and the game's own right-click handling stays unchanged.
 			if (!dverger && !craftyBoxes && !seneaL && !jatify && !valheiman)
 			{
-				Logger.LogError("None of Dvergr Automation (tested 0.12.4), AzuCraftyBoxes (tested 1.8.28), SeneaL UI (tested 1.2.8), Jatify UI (tested 0.3.0) or Path of Valheiman (tested 5.3.6) was found, or their internals changed; right-click pulling is turned off.");
+				Logger.LogError("None of Dvergr Automation (tested " + Dverger.TestedVersion + "), AzuCraftyBoxes (tested " + CraftyBoxes.TestedVersion + "), SeneaL UI (tested " + SeneaLStorage.TestedVersion + "), Jatify UI (tested " + JatifyStorage.TestedVersion + ") or Path of Valheiman (tested " + ValheimanStorage.TestedVersion + ") was found, or their internals changed; right-click pulling is turned off.");
 				enabled = false;
 				return;
 			}
@@ -760,7 +760,7 @@ namespace BuildMaterials
 		/// </summary>
 		internal static bool Init()
 		{
-			if (!Chainloader.PluginInfos.ContainsKey("seneaL.valheim.ui"))
+			if (!Chainloader.PluginInfos.ContainsKey(SeneaLCompat.Guid))
 			{
 				return false;
 			}
@@ -771,7 +771,7 @@ namespace BuildMaterials
 			Available = buildFromChests != null && craftFromChests != null && takeByName != null && takeByName.ReturnType == typeof(int);
 			if (!Available)
 			{
-				BuildMaterialsPlugin.Log.LogWarning("SeneaL UI is installed but its chest storage doesn't match 1.2.8; not pulling from its chests.");
+				BuildMaterialsPlugin.Log.LogWarning("SeneaL UI is installed but its chest storage doesn't match " + TestedVersion + "; not pulling from its chests.");
 			}
 			return Available;
 		}
@@ -841,7 +841,7 @@ namespace BuildMaterials
 		/// </summary>
 		internal static bool Init()
 		{
-			if (!Chainloader.PluginInfos.ContainsKey("jatify.ui"))
+			if (!Chainloader.PluginInfos.ContainsKey(JatifyCompat.Guid))
 			{
 				return false;
 			}
@@ -867,7 +867,7 @@ namespace BuildMaterials
 
 		private static void Warn()
 		{
-			BuildMaterialsPlugin.Log.LogWarning("Jatify UI is installed but its chest storage doesn't match 0.3.0; not pulling from its chests.");
+			BuildMaterialsPlugin.Log.LogWarning("Jatify UI is installed but its chest storage doesn't match " + TestedVersion + "; not pulling from its chests.");
 		}
 
 		/// <summary>
@@ -985,7 +985,7 @@ namespace BuildMaterials
 			Available = abilityUnlocked != null && abilityUnlocked.ReturnType == typeof(bool) && takeFromChests != null && takeFromChests.ReturnType == typeof(int);
 			if (!Available)
 			{
-				BuildMaterialsPlugin.Log.LogWarning("Path of Valheiman is installed but its chest storage doesn't match 5.3.6; not pulling from its chests.");
+				BuildMaterialsPlugin.Log.LogWarning("Path of Valheiman is installed but its chest storage doesn't match " + TestedVersion + "; not pulling from its chests.");
 			}
 			return Available;
 		}
